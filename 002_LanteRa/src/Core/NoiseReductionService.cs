@@ -1,4 +1,3 @@
-using LanteRa.Audio.Acoustics;
 using NAudio.Dsp;
 
 namespace LanteRa.Core;
