@@ -180,7 +180,7 @@ public class RecordingEngine : IDisposable
     /// Gets the actual sample rate from the internal AsioDriverExt.
     /// NAudio's public SampleRate property always returns DefaultSampleRate.
     /// </summary>
-    private static int? GetAsioDriverSampleRate(AsioOut asioOut)
+    internal static int? GetAsioDriverSampleRate(AsioOut asioOut)
     {
         try
         {
