@@ -1,0 +1,36 @@
+using LanteRa.Core.Dsp;
+
+namespace LanteRa.Tests;
+
+public class ReverbTests
+{
+    [Fact]
+    public void LibraryHoldsEveryBuiltInPresetIrAndEachLoads()
+    {
+        var library = IrLibrary.GetAll();
+        foreach (var preset in ReverbPresetService.GetBuiltIns())
+        {
+            var ir = Assert.Single(library, p => p.DisplayName == preset.IrName);
+            Assert.True(File.Exists(ir.FilePath), ir.FilePath);
+            using var proc = new ConvolutionReverbProcessor(2, 48000);
+            proc.LoadIR(ir.FilePath);
+            Assert.True(proc.IrLoaded);
+        }
+    }
+
+    [Fact]
+    public void ApplyWithABuiltInIrGivesALongerTailAfterAClick()
+    {
+        var preset = ReverbPresetService.GetBuiltIns()[0];
+        var ir = IrLibrary.GetAll().First(p => p.DisplayName == preset.IrName);
+        var click = new float[48000 * 2];
+        click[0] = click[1] = 1f;
+        var settings = new ReverbSettings(ir.FilePath, preset.PreDelayMs, preset.DryDb, preset.WetDb, preset.Decay);
+
+        var output = ConvolutionReverbService.Apply(click, 2, 48000, settings);
+
+        Assert.True(output.Length > click.Length);
+        var tailEnergy = output.Skip(2 * 2400).Take(2 * 9600).Sum(v => (double)v * v);
+        Assert.True(tailEnergy > 1e-9, $"tail energy {tailEnergy}");
+    }
+}
