@@ -138,4 +138,15 @@ public class AudioFileTests : IDisposable
         var tags = TagService.ReadTags(PathOf(outName))!;
         Assert.Equal(("Night Tune", "Ana", 2024u), (tags.Title, tags.Performers![0], tags.Year));
     }
+
+    [Fact]
+    public void SaveAsStartsFromTheFileOrADatedRecordingName()
+    {
+        var opened = new AudioDocument { FilePath = Path.Combine(_dir, "take.flac") };
+        var recorded = new AudioDocument();
+        var now = new DateTime(2026, 3, 4, 5, 6, 7);
+        Assert.Equal(Path.Combine(_dir, "take.flac"), AudioFileService.SaveAsDefaultPath(opened, "", now));
+        Assert.Equal(Path.Combine("/out", "take.flac"), AudioFileService.SaveAsDefaultPath(opened, "/out", now));
+        Assert.Equal(Path.Combine("/out", "Recording_20260304_050607.wav"), AudioFileService.SaveAsDefaultPath(recorded, "/out", now));
+    }
 }

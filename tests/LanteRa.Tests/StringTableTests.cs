@@ -60,6 +60,7 @@ public class StringTableTests
     [InlineData("Reverb_PresetIrMissing", 1)]
     [InlineData("Preset_DeleteConfirm", 1)]
     [InlineData("Preset_OverwriteConfirm", 1)]
+    [InlineData("Dialog_SaveChanges", 1)]
     public void FormatStringsHoldThePlaceholdersTheirCallersFill(string key, int args)
     {
         foreach (var lang in new[] { "ja", "en" })
