@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Threading;
 using LanteRa.Core;
 using LanteRa.Core.Dsp;
 using LanteRa.Models;
@@ -12,6 +13,7 @@ using LanteRa.Settings;
 using LanteRa.ViewModels;
 using LanteRa.Views;
 using Microsoft.Win32;
+using NAudio.CoreAudioApi;
 using NAudio.Wave;
 
 namespace LanteRa;
@@ -23,8 +25,13 @@ namespace LanteRa;
 public partial class MainWindow : Window
 {
     private const string OpenFilter = "Audio|*.wav;*.flac;*.m4a;*.dsf;*.dff|WAV|*.wav|FLAC|*.flac|ALAC|*.m4a|DSD|*.dsf;*.dff";
+    private const int MeterIntervalMs = 50;
 
     private readonly MainViewModel _vm;
+    private readonly WaveformView _view;
+    private readonly DispatcherTimer _meterTimer;
+    /// <summary>The chosen input source (InputDeviceId form); null takes the default capture device.</summary>
+    private string? _inputDeviceId;
     /// <summary>Shortcut actions by ShortcutSettings property name.</summary>
     private readonly Dictionary<string, Action> _shortcutActions;
 
@@ -34,9 +41,13 @@ public partial class MainWindow : Window
         InitializeComponent();
         _vm = new MainViewModel();
         DataContext = _vm;
+        _view = new WaveformView(_vm, ViewScroll);
+        _view.ViewChanged += (_, _) => UpdateScale();
+        ViewHost.Child = _view;
+        _meterTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(MeterIntervalMs), DispatcherPriority.Background, OnMeterTick, Dispatcher);
         _shortcutActions = new()
         {
-            [nameof(ShortcutSettings.PlayPause)] = () => _vm.TogglePlayPause(),
+            [nameof(ShortcutSettings.PlayPause)] = TogglePlayPause,
             [nameof(ShortcutSettings.Stop)] = () => _vm.Stop(),
             [nameof(ShortcutSettings.Open)] = () => OnOpen(this, new RoutedEventArgs()),
             [nameof(ShortcutSettings.Save)] = () => OnSave(this, new RoutedEventArgs()),
@@ -49,6 +60,12 @@ public partial class MainWindow : Window
             [nameof(ShortcutSettings.Delete)] = () => _vm.DeleteSelection(),
             [nameof(ShortcutSettings.SelectAll)] = SelectAll,
             [nameof(ShortcutSettings.Deselect)] = Deselect,
+            [nameof(ShortcutSettings.MonitorToggle)] = ToggleMonitor,
+            [nameof(ShortcutSettings.RecordStart)] = ToggleRecording,
+            [nameof(ShortcutSettings.ZoomIn)] = _view.ZoomIn,
+            [nameof(ShortcutSettings.ZoomOut)] = _view.ZoomOut,
+            [nameof(ShortcutSettings.ZoomFit)] = _view.ZoomFit,
+            [nameof(ShortcutSettings.ToggleSpectrogram)] = ToggleSpectrogram,
         };
     }
 
@@ -65,6 +82,7 @@ public partial class MainWindow : Window
             e.Cancel = true;
             return;
         }
+        _meterTimer.Stop();
         _vm.SaveSettings();
         _vm.Dispose();
     }
@@ -345,7 +363,7 @@ public partial class MainWindow : Window
         catch (Exception ex) { ShowError(ex); return; }
         dlg.Owner = this;
         onApply(dlg, async (_, _) => await RunBusyAsync("Busy_Processing", p => apply(dlg, p)));
-        onPlayPause(dlg, (_, _) => _vm.TogglePlayPause());
+        onPlayPause(dlg, (_, _) => TogglePlayPause());
         dlg.Show();
     }
 
@@ -383,7 +401,14 @@ public partial class MainWindow : Window
 
     // ── Playback ──────────────────────────────────────────────────────────────
 
-    private void OnPlayPause(object sender, RoutedEventArgs e) => _vm.TogglePlayPause();
+    private void OnPlayPause(object sender, RoutedEventArgs e) => TogglePlayPause();
+
+    /// <summary>Play/pause; the meter timer runs while anything plays.</summary>
+    private void TogglePlayPause()
+    {
+        _vm.TogglePlayPause();
+        if (_vm.IsPlaying) _meterTimer.Start();
+    }
     private void OnStop(object sender, RoutedEventArgs e) => _vm.Stop();
 
     private void OnLoop(object sender, RoutedEventArgs e)
@@ -491,5 +516,160 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Redraws the audio view after the samples change outside the view model's events.</summary>
-    private void RefreshView() { }
+    private void RefreshView() => _view.InvalidateVisual();
+
+    // ── View ──────────────────────────────────────────────────────────────────
+
+    private void OnZoomIn(object sender, RoutedEventArgs e) => _view.ZoomIn();
+    private void OnZoomOut(object sender, RoutedEventArgs e) => _view.ZoomOut();
+    private void OnZoomFit(object sender, RoutedEventArgs e) => _view.ZoomFit();
+    private void OnToggleSpectrogram(object sender, RoutedEventArgs e) => ToggleSpectrogram();
+
+    private void ToggleSpectrogram()
+    {
+        _view.ToggleSpectrogram();
+        SpectrogramMenu.IsChecked = _view.ShowSpectrogram;
+    }
+
+    /// <summary>dB axis beside the waveform, frequency axis beside the spectrogram.</summary>
+    private void UpdateScale()
+    {
+        DbScale.Visibility = _view.ShowSpectrogram ? Visibility.Collapsed : Visibility.Visible;
+        FreqScale.Visibility = _view.ShowSpectrogram ? Visibility.Visible : Visibility.Collapsed;
+        FreqScale.SampleRate = _vm.Document?.SampleRate ?? 44100;
+        (FreqScale.ViewFreqMin, FreqScale.ViewFreqMax) = _view.FrequencyRange;
+    }
+
+    // ── Recording and monitoring ──────────────────────────────────────────────
+
+    private void OnInputOpened(object sender, RoutedEventArgs e)
+    {
+        InputMenu.Items.Clear();
+        var sources = new List<(string Name, string Id)>();
+        try
+        {
+            using var enumerator = new MMDeviceEnumerator();
+            foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
+                sources.Add((device.FriendlyName, InputDeviceId.ForWasapi(device.ID)));
+        }
+        catch { }
+        try
+        {
+            foreach (var driver in AsioOut.GetDriverNames())
+                sources.Add(("ASIO: " + driver, InputDeviceId.ForAsio(driver)));
+        }
+        catch { }
+
+        foreach (var (name, id) in sources)
+        {
+            var item = new MenuItem { Header = name.Replace("_", "__"), IsChecked = id == _inputDeviceId };
+            item.Click += (_, _) =>
+            {
+                if (_vm.RecordingEngine.IsMonitoring) ToggleMonitor();
+                _inputDeviceId = id;
+            };
+            InputMenu.Items.Add(item);
+        }
+        if (sources.Count == 0) InputMenu.Items.Add(new MenuItem { Header = L("Menu_NoInputs"), IsEnabled = false });
+    }
+
+    private void OnMonitorToggle(object sender, RoutedEventArgs e) => ToggleMonitor();
+    private void OnRecordStart(object sender, RoutedEventArgs e) => ToggleRecording();
+    private void OnRecordStop(object sender, RoutedEventArgs e) => StopRecording();
+
+    private string? DefaultInputId()
+    {
+        try
+        {
+            using var enumerator = new MMDeviceEnumerator();
+            return InputDeviceId.ForWasapi(enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console).ID);
+        }
+        catch { return null; }
+    }
+
+    private bool StartMonitoring()
+    {
+        var id = _inputDeviceId ?? DefaultInputId();
+        if (id == null)
+        {
+            MessageBox.Show(this, L("Error_NoInputDevice"), L("App_Title"), MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
+        }
+        var engine = _vm.RecordingEngine;
+        try { engine.StartMonitoring(id); }
+        catch (Exception ex)
+        {
+            try { engine.StopMonitoring(); } catch { }
+            ShowError(ex);
+            return false;
+        }
+        _vm.IsMonitoring = true;
+        _vm.RecordingFormatText = $"{L("Label_Input")} {engine.BitsPerSample}bit / {engine.SampleRate}Hz";
+        Meter.Channels = engine.Channels;
+        _meterTimer.Start();
+        return true;
+    }
+
+    private void ToggleMonitor()
+    {
+        if (!_vm.RecordingEngine.IsMonitoring)
+        {
+            StartMonitoring();
+            return;
+        }
+        if (_vm.RecordingEngine.IsRecording) StopRecording();
+        _vm.RecordingEngine.StopMonitoring();
+        _vm.IsMonitoring = false;
+        _vm.RecordingFormatText = "";
+        Meter.Reset();
+    }
+
+    /// <summary>Record starts (monitoring first when needed); pressed again, it stops.</summary>
+    private void ToggleRecording()
+    {
+        var engine = _vm.RecordingEngine;
+        if (engine.IsRecording)
+        {
+            StopRecording();
+            return;
+        }
+        if (!ConfirmDiscardOrSave()) return;
+        if (!engine.IsMonitoring && !StartMonitoring()) return;
+        _vm.Stop();
+        engine.StartRecording();
+        _vm.IsRecording = true;
+        _vm.StatusText = L("Status_Recording");
+    }
+
+    /// <summary>The recorded samples become a new unsaved document.</summary>
+    private void StopRecording()
+    {
+        var engine = _vm.RecordingEngine;
+        var samples = engine.StopRecording();
+        _vm.IsRecording = false;
+        if (samples.Length < engine.Channels || engine.Channels <= 0) return;
+        Run(() => _vm.OpenRecording(samples, engine.SampleRate, engine.Channels, engine.BitsPerSample));
+    }
+
+    /// <summary>Input peaks while monitoring or recording, the document's own while playing.</summary>
+    private void OnMeterTick(object? sender, EventArgs e)
+    {
+        if (_vm.RecordingEngine.IsMonitoring)
+        {
+            var (left, right) = _vm.RecordingEngine.GetAndResetPeaks();
+            Meter.SetLevels(left, right);
+        }
+        else if (_vm.IsPlaying && _vm.Document is { } doc)
+        {
+            long from = _vm.PlaybackPosition, to = from + doc.SampleRate * MeterIntervalMs / 1000;
+            float Peak(int ch) => doc.Mipmap.GetPeak(Math.Min(ch, doc.Channels - 1), from, to) is var (min, max) ? Math.Max(-min, max) : 0f;
+            Meter.Channels = Math.Min(2, doc.Channels);
+            Meter.SetLevels(Peak(0), Peak(1));
+        }
+        else
+        {
+            Meter.Reset();
+            _meterTimer.Stop();
+        }
+    }
 }

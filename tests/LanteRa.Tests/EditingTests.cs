@@ -67,5 +67,13 @@ public class EditingTests
             }
         }
         Assert.Equal((0f, 0f), map.GetPeak(0, 50, 50));
+
+        // A view at 37.5 frames per pixel, column by column, as WaveformView draws it.
+        for (int x = 0; x * 37.5 < 10_007; x++)
+        {
+            long from = (long)(x * 37.5), to = Math.Min(10_007, (long)((x + 1) * 37.5));
+            var span = Enumerable.Range((int)from, (int)(to - from)).Select(f => s[f * 2 + 1]).ToArray();
+            Assert.Equal((span.Min(), span.Max()), map.GetPeak(1, from, to));
+        }
     }
 }

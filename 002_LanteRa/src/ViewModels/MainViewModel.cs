@@ -526,13 +526,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
             throw;
         }
 
-        Document = doc;
-        Selection = new AudioSelection();
-        CursorPosition = 0;
-        UndoManager.Clear();
-        ClearNoiseProfile();
-
-        AudioEngine.SetAudioData(doc.Samples, doc.SampleRate, doc.Channels, doc.BitsPerSample);
+        ShowDocument(doc);
 
         // While ASIO warm-up is in progress, OnAsioWarmupChanged owns the busy overlay and clears
         // it when warm-up ends.
@@ -547,6 +541,40 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
 
         Settings.AddRecentFile(filePath);
         SaveSettings();
+    }
+
+    /// <summary>
+    /// Makes <paramref name="doc"/> the open document, with a fresh selection, cursor, history and
+    /// engine data; an A/B snapshot of the previous document is dropped.
+    /// </summary>
+    private void ShowDocument(AudioDocument doc)
+    {
+        ClearSnapshot();
+        Document = doc;
+        Selection = new AudioSelection();
+        CursorPosition = 0;
+        UndoManager.Clear();
+        ClearNoiseProfile();
+
+        AudioEngine.SetAudioData(doc.Samples, doc.SampleRate, doc.Channels, doc.BitsPerSample);
+    }
+
+    /// <summary>A finished recording becomes a new, unsaved document without a file.</summary>
+    public void OpenRecording(float[] samples, int sampleRate, int channels, int bitsPerSample)
+    {
+        Stop();
+        var doc = new AudioDocument
+        {
+            Samples = samples,
+            SampleRate = sampleRate,
+            Channels = channels,
+            BitsPerSample = bitsPerSample,
+            IsModified = true,
+        };
+        doc.Mipmap.Build(samples, channels);
+        ShowDocument(doc);
+        UpdateDurationText();
+        StatusText = LocalizationService.GetString("Status_Recorded");
     }
 
     public void CloseDocument()
