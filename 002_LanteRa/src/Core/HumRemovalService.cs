@@ -29,29 +29,6 @@ public static class HumRemovalService
             .ToArray();
         if (coeffs.Length == 0) return;
 
-        var filters = new BiquadFilter[channels, coeffs.Length];
-        for (int ch = 0; ch < channels; ch++)
-            for (int n = 0; n < coeffs.Length; n++)
-                filters[ch, n] = new BiquadFilter();
-
-        int frameCount = samples.Length / channels;
-        long progressStride = Math.Max(1, frameCount / 100);
-        for (int frame = 0; frame < frameCount; frame++)
-        {
-            int baseSample = frame * channels;
-            for (int ch = 0; ch < channels; ch++)
-            {
-                float v = samples[baseSample + ch];
-                for (int n = 0; n < coeffs.Length; n++)
-                    v = filters[ch, n].Process(v, in coeffs[n]);
-                samples[baseSample + ch] = v;
-            }
-            if (frame % progressStride == 0)
-            {
-                cancel.ThrowIfCancellationRequested();
-                progress?.Report((double)frame / frameCount);
-            }
-        }
-        progress?.Report(1.0);
+        ParametricEqProcessor.ApplyCascade(samples, channels, coeffs, progress, cancel);
     }
 }

@@ -30,11 +30,25 @@ namespace LanteRa.Core.Dsp
             for (int b = 0; b < bands.Length; b++)
                 coeffs[b] = bands[b].ComputeCoeffs(sampleRate);
 
+            ApplyCascade(samples, channels, coeffs, progress, cancel);
+        }
+
+        /// <summary>
+        /// Runs every frame of the interleaved buffer through the biquads in order, in place, with
+        /// fresh per-channel state; progress and cancellation about 100 times per run.
+        /// </summary>
+        internal static void ApplyCascade(
+            float[] samples,
+            int channels,
+            BiquadCoeffs[] coeffs,
+            IProgress<double>? progress,
+            CancellationToken cancel)
+        {
             // Each channel keeps its own filter state per band; sharing state across channels
             // would mix their histories.
-            var filters = new BiquadFilter[channels, bands.Length];
+            var filters = new BiquadFilter[channels, coeffs.Length];
             for (int ch = 0; ch < channels; ch++)
-                for (int b = 0; b < bands.Length; b++)
+                for (int b = 0; b < coeffs.Length; b++)
                     filters[ch, b] = new BiquadFilter();
 
             // Trailing samples that do not fill a whole frame are left unprocessed.
@@ -49,7 +63,7 @@ namespace LanteRa.Core.Dsp
                 for (int ch = 0; ch < channels; ch++)
                 {
                     float v = samples[baseSample + ch];
-                    for (int b = 0; b < bands.Length; b++)
+                    for (int b = 0; b < coeffs.Length; b++)
                         v = filters[ch, b].Process(v, in coeffs[b]);
                     samples[baseSample + ch] = v;
                 }
