@@ -159,7 +159,7 @@ public partial class MainWindow : Window
         RecentMenu.Items.Clear();
         foreach (var path in _vm.Settings.RecentFiles)
         {
-            var item = new MenuItem { Header = path.Replace("_", "__"), Tag = path };
+            var item = new MenuItem { Header = path.Replace("_", "__") };
             item.Click += async (_, _) =>
             {
                 if (ConfirmDiscardOrSave()) await OpenFileAsync(path);
