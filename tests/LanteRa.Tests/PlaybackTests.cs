@@ -1,5 +1,6 @@
 using LanteRa.Core;
 using LanteRa.Core.Dsp;
+using LanteRa.Settings;
 using NAudio.Wave;
 
 namespace LanteRa.Tests;
@@ -93,6 +94,67 @@ public class PlaybackTests
         var d = new float[5000];
         Assert.InRange(down.Read(d, 0, d.Length), 4400, 4420);
         Assert.InRange(Signals.Level(d[..4400], 1, 0, 1000, 44100, 200), 0.49, 0.51);
+    }
+
+    [Theory]
+    [InlineData(48000, 64)]
+    [InlineData(48000, 9600)]
+    [InlineData(44100, 8820)]
+    public void NativeMarginIsSilenceThenTheAudio(int rate, int readFrames)
+    {
+        using var engine = new AudioEngine { PlaybackMode = PlaybackMode.Native, NativeDacMarginMs = 200 };
+        var audio = Signals.Sine(1000, rate, 2, rate / 2);
+        var source = engine.BuildSource(new SampleBufferWaveStream(audio, rate, 2));
+        var got = new List<float>();
+        float[] chunk;
+        while ((chunk = ReadFloats(source, readFrames * 2)).Length > 0) got.AddRange(chunk);
+        int margin = rate / 5 * 2;
+        Assert.Equal(new float[margin], got.Take(margin));
+        Assert.Equal(audio, got.Skip(margin));
+    }
+
+    [Fact]
+    public void ResamplerReadsOnlyTheKernelsReachAhead()
+    {
+        var stream = new SampleBufferWaveStream(Signals.Sine(1000, 44100, 2, 44100), 44100, 2);
+        var r = new SincResamplingSampleProvider(stream.ToSampleProvider(), 48000);
+        var buf = new float[480 * 2];
+        for (int outFrames = 480; outFrames <= 48000; outFrames += 480)
+        {
+            r.Read(buf, 0, buf.Length);
+            Assert.InRange(stream.PositionInSamples - outFrames * 44100.0 / 48000, 0, 64);
+        }
+    }
+
+    [Fact]
+    public void ResamplerBandEdgeHoldsUpAndDown()
+    {
+        static float[] Convert(float[] input, int from, int to)
+        {
+            var r = new SincResamplingSampleProvider(new ArraySource(input, from), to);
+            var o = new float[input.Length * to / from];
+            return o[..r.Read(o, 0, o.Length)];
+        }
+        var up = Convert(Signals.Sine(20000, 44100, 1, 8820), 44100, 48000);
+        Assert.InRange(Signals.Level(up[..9000], 1, 0, 20000, 48000, 200), 0.5 * 0.944, 0.5 * 1.059);
+        // 2% above 22.05 kHz folds back to 21.609 kHz.
+        var down = Convert(Signals.Sine(22491, 48000, 1, 9600), 48000, 44100);
+        Assert.True(Signals.Level(down[..8600], 1, 0, 21609, 44100, 200) < 0.5 * 0.001);
+    }
+
+    [Fact]
+    public void ExclusiveFeedPutsStereoOnTheFirstOfEightChannels()
+    {
+        var format = new WaveFormatExtensible(48000, 32, 8);
+        var audio = Signals.Sine(1000, 48000, 2, 100);
+        var feed = AudioEngine.BuildExclusiveFeed(new SampleBufferWaveStream(audio, 48000, 2), format);
+        Assert.Same(format, feed.WaveFormat);
+        var bytes = Enumerable.Repeat((byte)0x3F, 100 * 8 * 4).ToArray();
+        Assert.Equal(bytes.Length, feed.Read(bytes, 0, bytes.Length));
+        var got = new float[100 * 8];
+        Buffer.BlockCopy(bytes, 0, got, 0, bytes.Length);
+        for (int f = 0; f < 100; f++)
+            Assert.Equal([audio[f * 2], audio[f * 2 + 1], 0, 0, 0, 0, 0, 0], got[(f * 8)..(f * 8 + 8)]);
     }
 
     [Fact]

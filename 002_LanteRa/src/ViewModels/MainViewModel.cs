@@ -631,6 +631,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
                 // Play from current cursor/selection position
                 var (pos, end) = GetPlayRange();
                 AudioEngine.Play(pos, end);
+                UpdatePositionOffset();
             }
             else if (_loopMode != _loopModeAtPause)
             {
@@ -658,6 +659,8 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
             _lastPlayStartTime = DateTime.UtcNow;
             var (pos, end) = GetPlayRange();
             AudioEngine.Play(pos, end);
+            // The open device's latency is known only now.
+            UpdatePositionOffset();
             IsPlaying = AudioEngine.IsPlaying;
         }
     }
@@ -685,6 +688,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         if (_loopMode == Core.LoopMode.On && Selection.HasSelection)
         {
             AudioEngine.Play(Selection.NormalizedStart, Selection.NormalizedEnd);
+            UpdatePositionOffset();
             return true;
         }
         else if (_loopMode == Core.LoopMode.On)
@@ -736,6 +740,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         CursorPosition = sample;
         var (pos, end) = GetPlayRange();
         AudioEngine.Play(pos, end);
+        UpdatePositionOffset();
         IsPlaying = AudioEngine.IsPlaying;
     }
 

@@ -5,16 +5,16 @@ namespace LanteRa.Core.Dsp;
 /// <summary>
 /// Windowed-sinc sample-rate converter for any channel count, up or down. Each output frame is
 /// the sum of the input frames within <see cref="ZeroCrossings"/> zero crossings of the kernel
-/// (Blackman-windowed sinc, read from a table with linear interpolation). Going down, the cutoff
-/// moves to the output's Nyquist so nothing above it folds back.
+/// (Blackman-windowed sinc, read from a table with linear interpolation). The cutoff sits below
+/// the lower of the two Nyquists so that the stopband (60 dB and more) starts there: going down,
+/// nothing above the output's Nyquist folds back, and 20 kHz at 44.1 kHz stays within 0.1 dB.
 /// </summary>
 public sealed class SincResamplingSampleProvider : ISampleProvider
 {
-    private const int ZeroCrossings = 16;
+    private const int ZeroCrossings = 48;
     private const int TableResolution = 512;
-    /// <summary>Just under Nyquist, so the kernel's transition band stays below it.</summary>
+    /// <summary>Where the kernel is 6 dB down; with <see cref="ZeroCrossings"/> its stopband begins at Nyquist.</summary>
     private const double CutoffFraction = 0.95;
-    private const int ReadChunkFrames = 4096;
 
     private readonly ISampleProvider _source;
     private readonly int _channels;
@@ -26,7 +26,7 @@ public sealed class SincResamplingSampleProvider : ISampleProvider
     private readonly float[] _kernel;
 
     /// <summary>Interleaved input frames; frame <see cref="_bufferStart"/> is at index 0.</summary>
-    private float[] _buffer;
+    private float[] _buffer = [];
     private int _bufferFrames;
     private long _bufferStart;
     private long _sourceFrames;
@@ -42,7 +42,6 @@ public sealed class SincResamplingSampleProvider : ISampleProvider
         _step = (double)source.WaveFormat.SampleRate / outputRate;
         _cutoff = Math.Min(1.0, 1.0 / _step) * CutoffFraction;
         _halfWidth = ZeroCrossings / _cutoff;
-        _buffer = new float[ReadChunkFrames * 2 * _channels];
         WaveFormat = WaveFormat.CreateIeeeFloatWaveFormat(outputRate, _channels);
 
         // kernel[i] = h(i / TableResolution) for distances 0 .. _halfWidth input frames.
@@ -64,11 +63,12 @@ public sealed class SincResamplingSampleProvider : ISampleProvider
     {
         int framesWanted = count / _channels;
         int framesOut = 0;
+        // Only the input this request reaches, so the source stays within the kernel of the output.
+        if (framesWanted > 0) Fill((long)Math.Floor(_position + (framesWanted - 1) * _step + _halfWidth));
         while (framesOut < framesWanted)
         {
             long first = (long)Math.Floor(_position - _halfWidth) + 1;
             long last = (long)Math.Floor(_position + _halfWidth);
-            Fill(last);
             if (_sourceEnded && _position >= _sourceFrames) break;
 
             int outBase = offset + framesOut * _channels;
@@ -95,7 +95,7 @@ public sealed class SincResamplingSampleProvider : ISampleProvider
     {
         while (!_sourceEnded && _bufferStart + _bufferFrames <= lastFrame)
         {
-            int want = ReadChunkFrames * _channels;
+            int want = (int)(lastFrame + 1 - _bufferStart - _bufferFrames) * _channels;
             if (_readBuffer.Length < want) _readBuffer = new float[want];
             int read = _source.Read(_readBuffer, 0, want);
             if (read <= 0)
