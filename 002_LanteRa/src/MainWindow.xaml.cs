@@ -34,6 +34,8 @@ public partial class MainWindow : Window
     private string? _inputDeviceId;
     /// <summary>Shortcut actions by ShortcutSettings property name.</summary>
     private readonly Dictionary<string, Action> _shortcutActions;
+    /// <summary>The one open effect dialog; the engine holds one preview effect.</summary>
+    private Window? _effectDialog;
 
     public MainWindow()
     {
@@ -41,6 +43,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         _vm = new MainViewModel();
         DataContext = _vm;
+        _vm.PropertyChanged += OnViewModelChanged;
         _view = new WaveformView(_vm, ViewScroll);
         _view.ViewChanged += (_, _) => UpdateScale();
         ViewHost.Child = _view;
@@ -100,20 +103,35 @@ public partial class MainWindow : Window
         catch (Exception ex) { ShowError(ex); }
     }
 
-    /// <summary>Runs a long job behind the busy overlay, with its progress in percent.</summary>
-    private async Task RunBusyAsync(string busyKey, Func<IProgress<double>, Task> job)
+    /// <summary>
+    /// Runs a long job behind the busy overlay, with its progress in percent; true when it ran to
+    /// its end.
+    /// </summary>
+    private async Task<bool> RunBusyAsync(string busyKey, Func<IProgress<double>, Task> job)
     {
-        if (_vm.IsBusy) return;
+        if (_vm.IsBusy) return false;
         var label = L(busyKey);
         _vm.BusyText = label;
         _vm.IsBusy = true;
         try
         {
             await job(new Progress<double>(p => _vm.BusyText = $"{label}\n{p * 100:0}%"));
+            return true;
         }
         catch (OperationCanceledException) { }
         catch (Exception ex) { ShowError(ex); }
         finally { _vm.IsBusy = false; }
+        return false;
+    }
+
+    /// <summary>
+    /// The meter runs whenever playback starts, wherever it started; an open effect dialog closes
+    /// with the document it previews.
+    /// </summary>
+    private void OnViewModelChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(MainViewModel.IsPlaying) && _vm.IsPlaying) _meterTimer.Start();
+        else if (e.PropertyName == nameof(MainViewModel.Document)) _effectDialog?.Close();
     }
 
     /// <summary>The selection's frames, or the whole document without one.</summary>
@@ -353,17 +371,26 @@ public partial class MainWindow : Window
         await RunBusyAsync("Busy_Processing", p => _vm.ApplyHumRemovalAsync(frequency, p));
     }
 
-    /// <summary>Opens a modeless effect dialog whose Apply runs the matching effect on the document.</summary>
+    /// <summary>
+    /// Opens a modeless effect dialog, closing the one already open; Apply runs the matching effect
+    /// on the document and then closes the dialog, which takes its preview out of the engine.
+    /// </summary>
     private void ShowEffectDialog<T>(Func<AudioEngine, AudioDocument, T> create, Action<T, EventHandler> onApply,
         Action<T, EventHandler> onPlayPause, Func<T, IProgress<double>, Task> apply) where T : Window
     {
         if (_vm.Document is not { } doc) return;
+        _effectDialog?.Close();
         T dlg;
         try { dlg = create(_vm.AudioEngine, doc); }
         catch (Exception ex) { ShowError(ex); return; }
         dlg.Owner = this;
-        onApply(dlg, async (_, _) => await RunBusyAsync("Busy_Processing", p => apply(dlg, p)));
+        onApply(dlg, async (_, _) =>
+        {
+            if (await RunBusyAsync("Busy_Processing", p => apply(dlg, p)) && _effectDialog == dlg) dlg.Close();
+        });
         onPlayPause(dlg, (_, _) => TogglePlayPause());
+        dlg.Closed += (_, _) => { if (_effectDialog == dlg) _effectDialog = null; };
+        _effectDialog = dlg;
         dlg.Show();
     }
 
@@ -403,12 +430,7 @@ public partial class MainWindow : Window
 
     private void OnPlayPause(object sender, RoutedEventArgs e) => TogglePlayPause();
 
-    /// <summary>Play/pause; the meter timer runs while anything plays.</summary>
-    private void TogglePlayPause()
-    {
-        _vm.TogglePlayPause();
-        if (_vm.IsPlaying) _meterTimer.Start();
-    }
+    private void TogglePlayPause() => _vm.TogglePlayPause();
     private void OnStop(object sender, RoutedEventArgs e) => _vm.Stop();
 
     private void OnLoop(object sender, RoutedEventArgs e)
@@ -499,6 +521,12 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnPreviewKeyDown(object sender, KeyEventArgs e)
     {
+        // Behind the busy overlay a job is writing the samples: no key reaches the window.
+        if (_vm.IsBusy)
+        {
+            e.Handled = true;
+            return;
+        }
         if (Keyboard.FocusedElement is TextBox) return;
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         var gesture = (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) ? "Ctrl+" : "")

@@ -68,6 +68,12 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             OnPropertyChanged(nameof(Title));
         }
+        // A save to another format or depth, or a rate change, shows in the status bar.
+        if (e.PropertyName is nameof(AudioDocument.SourceFormat) or nameof(AudioDocument.BitsPerSample)
+            or nameof(AudioDocument.SampleRate) or nameof(AudioDocument.Channels))
+        {
+            UpdateFormatText();
+        }
     }
 
     public AudioSelection Selection

@@ -51,7 +51,7 @@ public partial class CompressorDialog : Window
         _document = document;
 
         var defaults = CompressorSettings.Default();
-        _effect = new CompressorRealtimeEffect(document.Channels, document.SampleRate, defaults);
+        _effect = new CompressorRealtimeEffect(Math.Max(2, document.Channels), document.SampleRate, defaults);
         _audioEngine.SetPreviewEffect(_effect);
 
         // Curve polyline

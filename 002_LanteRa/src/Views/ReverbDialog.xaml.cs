@@ -64,7 +64,7 @@ public partial class ReverbDialog : Window
         _document = document;
         // The effect starts with the same defaults as the XAML slider values, so the preview
         // matches the sliders before any event handler runs.
-        _effect = new ConvolutionReverbProcessor(document.Channels, document.SampleRate)
+        _effect = new ConvolutionReverbProcessor(Math.Max(2, document.Channels), document.SampleRate)
         {
             PreDelayMs = (float)DefaultPreDelayMs,
             DryGain = 1.0f,                             // 0 dB

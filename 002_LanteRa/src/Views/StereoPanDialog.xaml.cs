@@ -200,7 +200,7 @@ public partial class StereoPanDialog : Window
 
     private void OnApply(object sender, RoutedEventArgs e)
     {
-        // The dialog stays open; the subscriber reads PanL, PanR and StereoWidth to apply them.
+        // The subscriber reads PanL, PanR and StereoWidth to apply them, then closes the dialog.
         ApplyRequested?.Invoke(this, EventArgs.Empty);
     }
 
