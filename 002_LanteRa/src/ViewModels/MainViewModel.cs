@@ -68,9 +68,9 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         {
             OnPropertyChanged(nameof(Title));
         }
-        // A save to another format or depth, or a rate change, shows in the status bar.
-        if (e.PropertyName is nameof(AudioDocument.SourceFormat) or nameof(AudioDocument.BitsPerSample)
-            or nameof(AudioDocument.SampleRate) or nameof(AudioDocument.Channels))
+        // A save to another format or depth shows in the status bar; edits of rate and channels
+        // refresh it by hand.
+        if (e.PropertyName is nameof(AudioDocument.SourceFormat) or nameof(AudioDocument.BitsPerSample))
         {
             UpdateFormatText();
         }
@@ -636,8 +636,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
             {
                 // Play from current cursor/selection position
                 var (pos, end) = GetPlayRange();
-                AudioEngine.Play(pos, end);
-                UpdatePositionOffset();
+                StartEngine(pos, end);
             }
             else if (_loopMode != _loopModeAtPause)
             {
@@ -664,9 +663,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
 
             _lastPlayStartTime = DateTime.UtcNow;
             var (pos, end) = GetPlayRange();
-            AudioEngine.Play(pos, end);
-            // The open device's latency is known only now.
-            UpdatePositionOffset();
+            StartEngine(pos, end);
             IsPlaying = AudioEngine.IsPlaying;
         }
     }
@@ -693,8 +690,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
 
         if (_loopMode == Core.LoopMode.On && Selection.HasSelection)
         {
-            AudioEngine.Play(Selection.NormalizedStart, Selection.NormalizedEnd);
-            UpdatePositionOffset();
+            StartEngine(Selection.NormalizedStart, Selection.NormalizedEnd);
             return true;
         }
         else if (_loopMode == Core.LoopMode.On)
@@ -745,9 +741,15 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
 
         CursorPosition = sample;
         var (pos, end) = GetPlayRange();
-        AudioEngine.Play(pos, end);
-        UpdatePositionOffset();
+        StartEngine(pos, end);
         IsPlaying = AudioEngine.IsPlaying;
+    }
+
+    /// <summary>Plays, then takes the open device's latency (known only now) into the position offset.</summary>
+    private void StartEngine(long start, long end)
+    {
+        AudioEngine.Play(start, end);
+        UpdatePositionOffset();
     }
 
     private void StopBeforeEdit()
