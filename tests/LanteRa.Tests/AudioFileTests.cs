@@ -140,6 +140,40 @@ public class AudioFileTests : IDisposable
     }
 
     [Fact]
+    public void TagsKeepOtherListChunksAndReadAFullInfoDate()
+    {
+        var path = WriteWav("a.wav", new WaveFormat(44100, 16, 2), Signals.Sine(440, 44100, 2, 441));
+        byte[] List(string type, params (string Id, string Text)[] fields)
+        {
+            var body = new MemoryStream();
+            body.Write(System.Text.Encoding.ASCII.GetBytes(type));
+            foreach (var (id, text) in fields)
+            {
+                var data = System.Text.Encoding.ASCII.GetBytes(text + "\0");
+                body.Write(System.Text.Encoding.ASCII.GetBytes(id));
+                body.Write(BitConverter.GetBytes(data.Length));
+                body.Write(data);
+                if (data.Length % 2 != 0) body.WriteByte(0);
+            }
+            return [.. "LIST"u8, .. BitConverter.GetBytes((int)body.Length), .. body.ToArray()];
+        }
+        void Append(byte[] chunk)
+        {
+            var bytes = File.ReadAllBytes(path).Concat(chunk).ToArray();
+            BitConverter.GetBytes(bytes.Length - 8).CopyTo(bytes, 4);
+            File.WriteAllBytes(path, bytes);
+        }
+
+        Append(List("INFO", ("INAM", "Night Tune"), ("ICRD", "2023-05-14")));
+        Assert.Equal(2023u, TagService.ReadTags(path)!.Year);
+
+        Append(List("adtl", ("labl", "\u0001\0\0\0Verse")));
+        Assert.Null(TagService.WriteTags(path, new CapturedTags { Title = "Day Tune" }));
+        Assert.Contains("adtl", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(path)));
+        Assert.Equal("Day Tune", TagService.ReadTags(path)!.Title);
+    }
+
+    [Fact]
     public void SaveAsStartsFromTheFileOrADatedRecordingName()
     {
         var opened = new AudioDocument { FilePath = Path.Combine(_dir, "take.flac") };

@@ -158,6 +158,22 @@ public class PlaybackTests
     }
 
     [Fact]
+    public void RouterHandsOnPcmAndOtherChannelCountsAsItsOwnFloatFormat()
+    {
+        var pcm = new RawSourceWaveStream([0x00, 0x40, 0x00, 0xE0, 0x00, 0x20, 0x00, 0xC0], 0, 8, new WaveFormat(48000, 16, 2));
+        var router = new ResampleRouter(48000, 2);
+        router.SetSource(pcm);
+        Assert.Equal(new[] { 0.5f, -0.25f, 0.25f, -0.5f }, ReadFloats(router, 4));
+
+        var floats = Ramp(10);
+        var bytes = new byte[40];
+        Buffer.BlockCopy(floats, 0, bytes, 0, 40);
+        var stereo = new ResampleRouter(48000, 2);
+        stereo.SetSource(new RawSourceWaveStream(bytes, 0, 40, WaveFormat.CreateIeeeFloatWaveFormat(48000, 1)));
+        Assert.Equal(floats.SelectMany(v => new[] { v, v }), ReadFloats(stereo, 40));
+    }
+
+    [Fact]
     public void PlayWithNoDeviceRaisesErrorAndStaysStopped()
     {
         using var engine = new AudioEngine();

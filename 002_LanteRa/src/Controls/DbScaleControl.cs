@@ -82,19 +82,22 @@ namespace LanteRa.Controls
             if (isStereo)
             {
                 // L is drawn on top, R at the bottom.
-                // Regions share a boundary, so the 0dB tick there is
-                // skipped for L (bottom) and R (top) and drawn once below.
+                // Regions share a boundary. With VerticalScale 1 it is where L's bottom and R's top
+                // 0dB meet, so those ticks are skipped and drawn once below; at other scales each
+                // region labels its own levels there.
                 double halfH = h / 2.0;
-                DrawScaleForRegion(dc, w, 0.0,    halfH, dpi, skipTop0dB: false, skipBottom0dB: true);  // L: 0dB at top
-                DrawScaleForRegion(dc, w, halfH,  halfH, dpi, skipTop0dB: true,  skipBottom0dB: false); // R: 0dB at bottom
+                bool shared0dB = VerticalScale == 1.0;
+                DrawScaleForRegion(dc, w, 0.0,    halfH, dpi, skipTop0dB: false,     skipBottom0dB: shared0dB); // L: 0dB at top
+                DrawScaleForRegion(dc, w, halfH,  halfH, dpi, skipTop0dB: shared0dB, skipBottom0dB: false);     // R: 0dB at bottom
                 DrawChannelLabel(dc, "L", halfH / 2.0,           dpi);
                 DrawChannelLabel(dc, "R", halfH + halfH / 2.0,   dpi);
 
                 // Center line between L and R: single 0dB tick + label
-                dc.DrawLine(TickPen, new Point(w - 5, halfH), new Point(w, halfH));
-                // With VerticalScale 1, the shared boundary is where L's bottom 0 dB and R's top 0
-                // dB would meet.
-                DrawLabel(dc, "0dB", w - 7, halfH, dpi, LabelAlign.Center);
+                if (shared0dB)
+                {
+                    dc.DrawLine(TickPen, new Point(w - 5, halfH), new Point(w, halfH));
+                    DrawLabel(dc, "0dB", w - 7, halfH, dpi, LabelAlign.Center);
+                }
             }
             else
             {

@@ -184,8 +184,9 @@ public class LevelMeterControl : FrameworkElement
     {
         int levelPx = DbToPixels(level, imgH);
         int peakPx = DbToPixels(peakHold, imgH);
-        // peakY counts from the top, since bitmap rows run downward.
-        int peakY = imgH - 1 - peakPx;
+        // peakY counts from the top, since bitmap rows run downward; a peak at full scale maps to
+        // the height itself and is held on the top row.
+        int peakY = Math.Max(0, imgH - 1 - peakPx);
 
         int stride = imgW * 4;
 
@@ -320,8 +321,9 @@ public class LevelMeterControl : FrameworkElement
 
             double labelY = py - formatted.Height / 2;
 
-            // Clamping keeps the 0 and -60 labels fully inside the control.
-            double clampedY = Math.Clamp(labelY, 0, dh - formatted.Height);
+            // Clamping keeps the 0 and -60 labels fully inside the control; one shorter than a
+            // label pins them to the top.
+            double clampedY = Math.Clamp(labelY, 0, Math.Max(0, dh - formatted.Height));
 
             dc.DrawText(formatted, new Point(scaleX + 4, clampedY));
         }

@@ -84,6 +84,8 @@ public class RecordingEngine : IDisposable
     public void StartMonitoring(string deviceId)
     {
         if (_isMonitoring) return;
+        // A device left by a start that failed part way is released first.
+        StopMonitoring();
         // A fresh list per monitoring session. Arrays already handed out by snapshots keep the old
         // data.
         _buffer = new List<float>();

@@ -1,5 +1,6 @@
 using LanteRa.Core.Dsp;
 using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 
 namespace LanteRa.Core;
 
@@ -21,7 +22,8 @@ internal sealed class ResampleRouter : IWaveProvider
     public void SetSource(WaveStream source)
     {
         IWaveProvider converted;
-        if (source.WaveFormat.SampleRate == _outputFormat.SampleRate &&
+        if (source.WaveFormat.Encoding == WaveFormatEncoding.IeeeFloat &&
+            source.WaveFormat.SampleRate == _outputFormat.SampleRate &&
             source.WaveFormat.Channels == _outputFormat.Channels)
         {
             converted = source;
@@ -29,9 +31,14 @@ internal sealed class ResampleRouter : IWaveProvider
         else
         {
             // Built outside the lock so a Read is not held up by resampler setup; e.g. a 44100 Hz
-            // source becomes 48000 Hz output.
-            converted = new SincResamplingSampleProvider(source.ToSampleProvider(), _outputFormat.SampleRate)
-                .ToWaveProvider();
+            // source becomes 48000 Hz output. Other channel counts are mapped in order, wrapping
+            // round, so mono plays on both sides of a stereo output.
+            ISampleProvider samples = source.ToSampleProvider();
+            if (source.WaveFormat.SampleRate != _outputFormat.SampleRate)
+                samples = new SincResamplingSampleProvider(samples, _outputFormat.SampleRate);
+            if (source.WaveFormat.Channels != _outputFormat.Channels)
+                samples = new MultiplexingSampleProvider([samples], _outputFormat.Channels);
+            converted = samples.ToWaveProvider();
         }
 
         lock (_lock)

@@ -122,7 +122,10 @@ internal class SampleBufferWaveStream : WaveStream
             lock (_stateLock)
             {
                 if (!_loop)
+                {
                     Volatile.Write(ref _sampleIndex, _startSample + Math.Clamp(value / (_outputChannels * 4), 0, _endSample - _startSample));
+                    _ended = false;
+                }
             }
         }
     }

@@ -254,7 +254,8 @@ namespace LanteRa.Core
                         result.Comment = value;
                     else if (MatchesFourCc(body, cur, RiffInfoIds.Copyright))
                         result.Copyright = value;
-                    else if (MatchesFourCc(body, cur, RiffInfoIds.Date) && uint.TryParse(value, out uint y))
+                    // ICRD holds a year or a full "YYYY-MM-DD" date; the year is its first part.
+                    else if (MatchesFourCc(body, cur, RiffInfoIds.Date) && uint.TryParse(value.Split('-')[0], out uint y))
                         result.Year = y;
                     else if (MatchesFourCc(body, cur, RiffInfoIds.TrackNumber) && uint.TryParse(value, out uint t))
                         result.Track = t;
@@ -591,9 +592,10 @@ namespace LanteRa.Core
             } catch { /* optimization only */ }
         }
 
-        /// <summary>Walk the top-level chunks; if the file ends in trailing LIST
-        /// chunk(s) beyond the last non-LIST chunk, truncate the file at the first
-        /// trailing LIST. Leaves RIFF main data and real ID3 chunks intact.</summary>
+        /// <summary>Walk the top-level chunks; if the file ends in trailing LIST INFO
+        /// chunk(s) beyond the last other chunk, truncate the file at the first
+        /// trailing LIST INFO. Leaves RIFF main data, other LIST types (e.g. adtl cue
+        /// labels) and real ID3 chunks intact.</summary>
         private static void StripTrailingListChunks(FileStream fs) {
             try
             {
@@ -603,6 +605,7 @@ namespace LanteRa.Core
                 long firstTrailingListOff = -1;
                 long off = RiffHeaderLength;
                 var  hdr = new byte[ChunkHeaderLength];
+                var  listType = new byte[FourCcLength];
                 while (off < size)
                 {
                     if (off > size - ChunkHeaderLength) break;
@@ -617,12 +620,14 @@ namespace LanteRa.Core
                     if ((payload & 1) == 1) end++;
                     if (end > size) return;
 
-                    if (MatchesFourCc(hdr, 0, RiffChunkIds.List))
+                    // The list type follows the header; only INFO lists are ours to replace.
+                    if (MatchesFourCc(hdr, 0, RiffChunkIds.List) && payload >= FourCcLength
+                        && fs.Read(listType, 0, FourCcLength) == FourCcLength && MatchesFourCc(listType, 0, RiffChunkIds.Info))
                     {
                         if (firstTrailingListOff < 0) firstTrailingListOff = off;
                     }
                     else
-                        // A non-LIST chunk after a LIST means the LIST is embedded, not trailing — bail.
+                        // Another chunk after a LIST INFO means the LIST is embedded, not trailing — bail.
                         if (firstTrailingListOff >= 0) return;
 
                     off = end;
@@ -631,7 +636,7 @@ namespace LanteRa.Core
                 // A LIST that is the very first chunk is never cut, so the file is not reduced to
                 // a bare header.
                 if (firstTrailingListOff <= RiffHeaderLength) return; // no trailing LIST, or LIST is the first chunk
-                // Truncation drops every LIST from the first trailing one to end of file.
+                // Truncation drops every LIST INFO from the first trailing one to end of file.
                 fs.SetLength(firstTrailingListOff);
             }
             catch { /* optimization only */ }

@@ -302,6 +302,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
     private float[]? _snapshotSamples;
     private PeakMipmap? _snapshotMipmap;
     private int _snapUndoCount;
+    private (int Channels, int SampleRate) _snapFormat;
 
     public float[]? SnapshotSamples => _snapshotSamples;
     public PeakMipmap? SnapshotMipmap => _snapshotMipmap;
@@ -324,6 +325,7 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
         // Stored so AfterEdit can tell whether the undo depth has moved away from the snapped
         // state.
         _snapUndoCount = UndoManager.UndoCount;
+        _snapFormat = (Document.Channels, Document.SampleRate);
         HasSnapshot = true;
         HasEditsSinceSnap = false;
         StatusText = LocalizationService.GetString("AB_Snapped");
@@ -333,6 +335,9 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
     {
         if (Document == null || _snapshotSamples == null) return;
         if (_isShowingA) return;
+        // The engine plays A in the document's format, so a snapshot from before a channel or
+        // sample-rate change is not played.
+        if (_snapFormat != (Document.Channels, Document.SampleRate)) return;
 
         AudioEngine.SetPlaybackSamplesOverride(_snapshotSamples);
         IsShowingA = true;

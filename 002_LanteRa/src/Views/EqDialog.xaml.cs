@@ -614,11 +614,11 @@ public partial class EqDialog : Window
 
     private void DrawGrid(double w, double h)
     {
-        // Every Line and TextBlock child is removed before redrawing. This loop runs backwards so
-        // removals do not shift indices still to be visited.
+        // Every Line and TextBlock child but the band number labels is removed before redrawing.
+        // This loop runs backwards so removals do not shift indices still to be visited.
         for (int i = CurveCanvas.Children.Count - 1; i >= 0; i--)
         {
-            if (CurveCanvas.Children[i] is Line || CurveCanvas.Children[i] is TextBlock)
+            if (CurveCanvas.Children[i] is Line || (CurveCanvas.Children[i] is TextBlock text && Array.IndexOf(_pointLabels, text) < 0))
                 CurveCanvas.Children.RemoveAt(i);
         }
 

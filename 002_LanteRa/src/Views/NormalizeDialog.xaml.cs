@@ -174,7 +174,12 @@ public partial class NormalizeDialog : Window
             if (_hasApplied)
             {
                 if (_undoAction == null)
+                {
+                    // Nothing can undo the first apply, so the dialog is handed back as it was.
+                    HideBusy();
+                    SetAllControlsEnabled(true);
                     return;
+                }
 
                 _undoAction();
                 _refreshWaveform?.Invoke();

@@ -298,10 +298,10 @@ public partial class ReverbDialog : Window
     {
         if (_suppressEvents) return;
         _effect.PreDelayMs = (float)SliderPreDelay.Value;
-        _effect.DryGain = DbToLinear((float)SliderDry.Value);
+        _effect.DryGain = SliderDry.Value > -39.5 ? DbToLinear((float)SliderDry.Value) : 0f;
         _effect.WetGain = DbToLinear((float)SliderWet.Value);
         // -40 dB is the slider minimum. Anything at or below -39.5 is treated as silence and shown
-        // as -∞, so the wet path is switched off.
+        // as -∞, so the wet path is switched off and dry is muted.
         _effect.WetEnabled = SliderWet.Value > -39.5;
         UpdateLabels();
     }
@@ -598,7 +598,7 @@ public partial class ReverbDialog : Window
         SliderWet.Value = Math.Clamp(preset.WetDb, (float)SliderWet.Minimum, (float)SliderWet.Maximum);
         _suppressEvents = false;
         _effect.PreDelayMs = (float)SliderPreDelay.Value;
-        _effect.DryGain = DbToLinear((float)SliderDry.Value);
+        _effect.DryGain = SliderDry.Value > -39.5 ? DbToLinear((float)SliderDry.Value) : 0f;
         _effect.WetGain = DbToLinear((float)SliderWet.Value);
         _effect.WetEnabled = SliderWet.Value > -39.5;
         // As in OnReset, this cancels a pending decay tick so the preset's decay is not

@@ -139,8 +139,9 @@ public sealed class ConvolutionReverbProcessor : IRealtimeEffect, IDisposable
 
         lock (_stateLock)
         {
-            // lock window end: if ClearIR was called, _irRawL is empty or pending already invalidated, skip injection
-            if (_irRawL.Length == 0)
+            // lock window end: if ClearIR was called, _irRawL is empty or pending already invalidated, skip injection;
+            // a newer IR or decay has its own injection, so this older one is dropped
+            if (_irRawL.Length == 0 || _irRawL != rawL || _decay != decay)
                 return;
             _pendingIrL = irL;
             _pendingIrR = irR;
@@ -569,6 +570,12 @@ public sealed class ConvolutionReverbProcessor : IRealtimeEffect, IDisposable
             }
             catch (Exception)
             {
+                // A block that fails (e.g. the first one after a swap to a larger block, whose
+                // input is still the old size) plays as silence, and its generation still ends
+                // Hold.
+                Array.Clear(_outputBufsL[outIdx]);
+                Array.Clear(_outputBufsR[outIdx]);
+                _outputBufGen[outIdx] = _workerIrGeneration;
             }
             finally
             {
@@ -1016,7 +1023,7 @@ public sealed class ConvolutionReverbProcessor : IRealtimeEffect, IDisposable
                     }
                     _outputReadPos++;
 
-                    if (_inputFillPos >= _blockSize)
+                    if (_inputFillPos >= inBuf.Length)
                     {
                         SwapAsyncBuffers();
                         inBuf = _inputBufs[_audioInIdx];
@@ -1060,7 +1067,7 @@ public sealed class ConvolutionReverbProcessor : IRealtimeEffect, IDisposable
                     }
                     _outputReadPos++;
 
-                    if (_inputFillPos >= _blockSize)
+                    if (_inputFillPos >= inBuf.Length)
                     {
                         SwapAsyncBuffers();
                         inBuf = _inputBufs[_audioInIdx];
@@ -1101,9 +1108,27 @@ public sealed class ConvolutionReverbProcessor : IRealtimeEffect, IDisposable
             return;
         }
 
-        // Check whether ping-pong target's IR generation has changed since audio last wrote
+        // A swap to another block size reallocated only the worker's buffers; the ping-pong and
+        // dry-delay buffers follow here, while the worker is idle.
+        if (_inputBufs[0].Length != _blockSize)
+        {
+            for (int b = 0; b < 2; b++)
+            {
+                _inputBufs[b] = new float[_blockSize];
+                _outputBufsL[b] = new float[_blockSize];
+                _outputBufsR[b] = new float[_blockSize];
+            }
+            _dryDelaySamples = 2 * _blockSize;
+            _dryDelayBufLen = _dryDelaySamples + 1;
+            _dryDelayBufL = new float[_dryDelayBufLen];
+            _dryDelayBufR = new float[_dryDelayBufLen];
+            _dryDelayPos = 0;
+        }
+
+        // Check whether ping-pong target's IR generation has changed since audio last wrote; a
+        // change seen during FadeOut is kept for Hold, or Hold would never see one
         int prevOutGen = _outputBufGen[nextOutIdx];
-        if (prevOutGen != _audioOutGen)
+        if (prevOutGen != _audioOutGen && _irSwapState != IrSwapState.FadeOut)
         {
             _audioOutGen = prevOutGen;
             // Worker completed a block with new IR while we're waiting in Hold, switch to FadeIn

@@ -119,7 +119,7 @@ public static class ConvolutionReverbService
                     SynchronousMode   = true,
                     OverrideBlockSize = 8192,
                     PreDelayMs        = settings.PreDelayMs,
-                    DryGain           = DbToLinear(settings.DryDb),
+                    DryGain           = settings.DryDb > -39.5f ? DbToLinear(settings.DryDb) : 0f,
                     WetGain           = DbToLinear(settings.WetDb),
                     WetEnabled        = settings.WetDb > -39.5f,
                     Decay             = settings.Decay
@@ -188,7 +188,7 @@ public static class ConvolutionReverbService
             SynchronousMode = true,
             OverrideBlockSize = 8192,
             PreDelayMs = settings.PreDelayMs,
-            DryGain = DbToLinear(settings.DryDb),
+            DryGain = settings.DryDb > -39.5f ? DbToLinear(settings.DryDb) : 0f,
             WetGain = DbToLinear(settings.WetDb),
             WetEnabled = settings.WetDb > -39.5f,
             Decay = settings.Decay
