@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using System.Text;
 using NAudio.CoreAudioApi;
+using NAudio.CoreAudioApi.Interfaces;
 using NAudio.Wave;
 
 class Program
@@ -53,7 +53,7 @@ class Program
                 // Flush after each reply so the reader on the other end sees it before sending the
                 // next line.
                 Console.Out.Flush();
-                Log($"warm_request_done");
+                Log("warm_request_done");
             }
             Log("warm_mode_exit");
             return 0;
@@ -116,29 +116,24 @@ class Program
                         try
                         {
                             Log($"Try stage={stage} buf={bufferMs}ms {FormatDescribe(format)}");
-                            var silenceProvider = new SilenceProvider(format);
                             // A new WasapiOut per attempt, disposed straight after Init, so the
                             // device is never held open past the probe. The false argument keeps
                             // it off event-sync mode.
                             wasapiOut = new WasapiOut(device, AudioClientShareMode.Exclusive, false, bufferMs);
-                            wasapiOut.Init(silenceProvider);
+                            wasapiOut.Init(new SilenceProvider(format));
                             wasapiOut.Dispose();
                             wasapiOut = null;
                             Log($"OK stage={stage} buf={bufferMs}ms {FormatDescribe(format)}");
-                            string fmtB64 = ToBase64WaveFormat(format);
-                            Console.WriteLine($"SUCCESS {stage} {bufferMs} {fmtB64}");
+                            Console.WriteLine($"SUCCESS {stage} {bufferMs} {ToBase64WaveFormat(format)}");
                             return 0;
                         }
                         catch (Exception ex)
                         {
-                            // A COMException carries its HRESULT in HResult, so both branches read
-                            // the same property.
-                            int hr = (ex as COMException)?.HResult ?? ex.HResult;
-                            Log($"Fail stage={stage} buf={bufferMs}ms hr=0x{hr:X8} msg={ex.Message}");
+                            Log($"Fail stage={stage} buf={bufferMs}ms hr=0x{ex.HResult:X8} msg={ex.Message}");
                             try { wasapiOut?.Dispose(); } catch { }
 
                             // Handle device invalidated (USB mode change): refresh device handle and continue.
-                            if (ex is COMException cex && cex.HResult == unchecked((int)0x88890004) /*AUDCLNT_E_DEVICE_INVALIDATED*/)
+                            if (ex is COMException cex && cex.HResult == AudioClientErrorCode.DeviceInvalidated)
                             {
                                 try { device.Dispose(); } catch { }
                                 try { enumerator.Dispose(); } catch { }
@@ -242,9 +237,8 @@ class Program
     {
         try
         {
-            // Property read off the endpoint's property store; its value is a WAVEFORMATEX blob.
-            PropertyKey key = new PropertyKey(new Guid("f19f064d-082c-4e27-bc73-6882a1bb8e4c"), 0);
-            var propValue = device.Properties[key];
+            // The endpoint's device format, read off its property store as a WAVEFORMATEX blob.
+            var propValue = device.Properties[PropertyKeys.PKEY_AudioEngine_DeviceFormat];
             byte[]? blob = propValue.Value as byte[];
             if (blob != null)
             {
