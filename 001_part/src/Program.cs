@@ -25,7 +25,7 @@ class Program
         if (args.Length >= 1 && args[0] == "--warm")
         {
             Log("warm_mode_entry");
-            string cmdLine;
+            string? cmdLine;
             while ((cmdLine = Console.In.ReadLine()) != null)
             {
                 cmdLine = cmdLine.Trim();
