@@ -3,7 +3,7 @@ using NAudio.Dsp;
 namespace LanteRa.Core;
 
 /// <summary>
-/// F-Q1: Noise reduction via MMSE-STSA spectral estimation (Ephraim-Malah 1984).
+/// Noise reduction via MMSE-STSA spectral estimation (Ephraim-Malah 1984).
 ///
 /// Algorithm: per frame f, per bin k, with λ_k = noise power · strength (min 1e-20):
 ///   γ_k = |X_k(f)|² / λ_k                                  (a posteriori SNR)

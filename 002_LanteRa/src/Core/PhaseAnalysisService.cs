@@ -1,7 +1,7 @@
 namespace LanteRa.Core;
 
 /// <summary>
-/// F-B6: Phase correlation analysis.
+/// Phase correlation analysis.
 /// Computes Pearson correlation coefficient between L and R channels and returns
 /// a verdict + suggested fix (Punch Phase via polarity invert on R).
 ///

@@ -17,11 +17,11 @@ internal class SampleBufferWaveStream : WaveStream
     private readonly int _channels;
     private readonly int _outputChannels;
 
-    // P1a/P1b: 線程安全相關欄位 — 使用 volatile 保證跨線程可見性
+    // 線程安全相關欄位 — 使用 volatile 保證跨線程可見性
     private readonly object _stateLock = new();
     private volatile bool _muted;
 
-    // P1a: 波形串流停滯監控 — 記錄最後一次 Read 的時間戳，供看門狗判斷 ASIO 回呼是否已停止
+    // 波形串流停滯監控 — 記錄最後一次 Read 的時間戳，供看門狗判斷 ASIO 回呼是否已停止
     public long LastReadTicks => Volatile.Read(ref _lastReadTicks);
     private long _lastReadTicks = 0;
 
@@ -33,15 +33,15 @@ internal class SampleBufferWaveStream : WaveStream
     // 兩次 Read 間隔超過此值（ms）即視為停滯。
     private const int ReadStallThresholdMs = 100;
 
-    // item 3: 連續穩定 Read 的累積次數；任何 stall 都會歸零，ResetStabilityTracking() 時一併清零。
+    // 連續穩定 Read 的累積次數；任何 stall 都會歸零，ResetStabilityTracking() 時一併清零。
     public int StableConsecutiveReads => Volatile.Read(ref _stableConsecutiveReads);
     private int _stableConsecutiveReads = 0;
 
-    // round 7: 啟動 grace compensation 用 — Reset 時歸零，第一次 Read 後記錄相對啟動的 ms。-1 = 尚未有 Read。
+    // 啟動 grace compensation 用 — Reset 時歸零，第一次 Read 後記錄相對啟動的 ms。-1 = 尚未有 Read。
     public long FirstReadSinceResetMs => Volatile.Read(ref _firstReadSinceResetMs);
     private long _firstReadSinceResetMs = -1;
 
-    // round 22: 穩定間隔鎖定時間戳。
+    // 穩定間隔鎖定時間戳。
     // 記錄「連續 N 個 Read 間隔都落在 tolerance 內」的第一次時間戳（相對 ResetStabilityTracking 的 ms）。
     // -1 = 尚未鎖定；一旦鎖定則保持，直到下一次 ResetStabilityTracking()。
     public long IntervalLockAtMs => Volatile.Read(ref _intervalLockAtMs);
@@ -55,8 +55,8 @@ internal class SampleBufferWaveStream : WaveStream
     {
         _prevReadTicks = 0;
         Volatile.Write(ref _stableConsecutiveReads, 0);
-        Volatile.Write(ref _firstReadSinceResetMs, -1); // round 7: 啟動 grace
-        Volatile.Write(ref _intervalLockAtMs, -1);      // round 22
+        Volatile.Write(ref _firstReadSinceResetMs, -1); // 啟動 grace
+        Volatile.Write(ref _intervalLockAtMs, -1);
         // Clearing both index and fill count means the lock check runs again only after all 20
         // slots hold intervals measured since this reset.
         _intervalHistoryWriteIndex = 0;
@@ -65,7 +65,7 @@ internal class SampleBufferWaveStream : WaveStream
         _trackingStartMs = Environment.TickCount64;
     }
 
-    // round 22 — 間隔鎖定用記錄。
+    // 間隔鎖定用記錄。
     private const int IntervalLockWindow = 20;
     private const long IntervalLockAbsoluteToleranceMs = 2;
     private const double IntervalLockRelativeTolerance = 0.3;
@@ -74,7 +74,7 @@ internal class SampleBufferWaveStream : WaveStream
     private int _intervalHistoryFilled;
     private long _trackingStartMs;
 
-    // ── P1b: RealtimeEffect 對外屬性 ────────────────────────────
+    // ── RealtimeEffect 對外屬性 ────────────────────────────
     /// <summary>
     /// 效果器鏈。可在運行中熱換（為 null 時直接跳過處理）。
     /// 本欄位以 `volatile` 修飾；Read() 在 stateLock 之外取一次快照，
@@ -95,7 +95,7 @@ internal class SampleBufferWaveStream : WaveStream
     {
         _samples = samples;
         _channels = channels;
-        // round 31: 輸出 channel 數 = max(_channels, 2) — 2-channel 以上直通，1-channel 由 Read() 內 duplicate。
+        // 輸出 channel 數 = max(_channels, 2) — 2-channel 以上直通，1-channel 由 Read() 內 duplicate。
         // _format 必須用輸出 channel 數建構，否則 channels==1 時輸出端會把資料誤讀為 1-ch。
         _outputChannels = Math.Max(channels, 2);
         // Integer division drops a trailing partial frame; endSample -1 means play to the last
@@ -113,17 +113,17 @@ internal class SampleBufferWaveStream : WaveStream
     /// Bytes count output channels at 4 bytes per float: 1000 stereo frames give 8000. A looping
     /// stream reports an unbounded length and position 0.
     /// </summary>
-    public override long Length => !Loop ? (_endSample - _startSample) * _outputChannels * 4 : long.MaxValue;
+    public override long Length => !Loop ? (_endSample - _startSample) * _outputChannels * sizeof(float) : long.MaxValue;
     public override long Position
     {
-        get => !Loop ? (_sampleIndex - _startSample) * _outputChannels * 4 : 0;
+        get => !Loop ? (_sampleIndex - _startSample) * _outputChannels * sizeof(float) : 0;
         set
         {
             lock (_stateLock)
             {
                 if (!_loop)
                 {
-                    Volatile.Write(ref _sampleIndex, _startSample + Math.Clamp(value / (_outputChannels * 4), 0, _endSample - _startSample));
+                    Volatile.Write(ref _sampleIndex, _startSample + Math.Clamp(value / (_outputChannels * sizeof(float)), 0, _endSample - _startSample));
                     _ended = false;
                 }
             }
@@ -135,21 +135,21 @@ internal class SampleBufferWaveStream : WaveStream
 
     private double _speedFrac;    // fractional sample position for variable speed
 
-    // P2.5a: 串流真正結束時由 ReadFramesLocked 設為 true; 下游 worker polling 這個 flag 而不是取樣窗格內的 Position
+    // 串流真正結束時由 ReadFramesLocked 設為 true; 下游 worker polling 這個 flag 而不是取樣窗格內的 Position
     private volatile bool _ended;
 
-    // P2.5a: loop 跳躍時的目標 sample（LoopStartSample）
+    // loop 跳躍時的目標 sample（LoopStartSample）
     private long _loopStart;
     private bool _loop;
 
     public long CurrentLoopStart => _loopStart;
 
-    // P1a: _muted 跨線程讀寫，使用 volatile 確保可見性
+    // _muted 跨線程讀寫，使用 volatile 確保可見性
     public bool Muted { get => _muted; set => _muted = value; }
-    // P1a: 音量/速度跨線程讀寫使用 volatile；ReadFramesLocked 內快照 local copy 使用
+    // 音量/速度跨線程讀寫使用 volatile；ReadFramesLocked 內快照 local copy 使用
     private volatile float _volume = 1f;
     public float Volume { get => _volume; set => _volume = value; }
-    // P1a: _speed 寫入時需加鎖（影響 _speedFrac 計算），Speed setter 加鎖；
+    // _speed 寫入時需加鎖（影響 _speedFrac 計算），Speed setter 加鎖；
     // _loop / _endSample / _sampleIndex / _startSample 由 worker 單線程主導，但 setter 從 UI thread
     // 呼叫，兩處須加鎖才能真正防止 data race。ReadFramesLocked 也在鎖內執行。
     private volatile float _speed = 1f;
@@ -170,7 +170,7 @@ internal class SampleBufferWaveStream : WaveStream
         get => _loopStart;
         set { lock (_stateLock) { _loopStart = value; } }
     }
-    // P2.5a: 串流是否已播到結尾。
+    // 串流是否已播到結尾。
     // ExtendToEnd / UpdateSamples 也需加鎖 — 從 worker 呼叫時 Read 線程正在讀 _samples 與 _endSample。
     public bool Ended => _ended;
     public void ExtendToEnd()
@@ -203,7 +203,7 @@ internal class SampleBufferWaveStream : WaveStream
             long totalFrames = _samples.Length / _channels;
             _startSample = Math.Clamp(startSample, 0, totalFrames);
             _endSample = endSample < 0 ? totalFrames : Math.Clamp(endSample, _startSample, totalFrames);
-            // P2.5a: 預設 loopStart = startSample（由外部設定會再 override）
+            // 預設 loopStart = startSample（由外部設定會再 override）
             _loopStart = _startSample;
             _speedFrac = 0;
             _ended = false;
@@ -217,17 +217,17 @@ internal class SampleBufferWaveStream : WaveStream
     /// </summary>
     public override int Read(byte[] buffer, int offset, int count)
     {
-        // P1a: 記錄此次 Read 的時序 — 外部看門狗會比較 LastReadTicks 與 Environment.TickCount64 的差距
+        // 記錄此次 Read 的時序 — 外部看門狗會比較 LastReadTicks 與 Environment.TickCount64 的差距
         // 來判斷 ASIO 回呼是否已經停止（若差距 > 停滯門檻則認為驅動中斷）。
         long nowTicks = Environment.TickCount64;
-        // item 3: 先保留上一次 Read 的時間戳，用來判斷兩次 Read 的間隔是否超過停滯門檻。
+        // 先保留上一次 Read 的時間戳，用來判斷兩次 Read 的間隔是否超過停滯門檻。
         //   若超過：歸零 counter 與間隔記錄，本次 Read 不算穩定，
         //   下一次「真正穩定」的 Read 才從 0 重新累積。
         long prevTicks = _prevReadTicks;
         _prevReadTicks = nowTicks;
         Volatile.Write(ref _lastReadTicks, nowTicks);
 
-        // round 7: 啟動 grace 計算 — 只在第一次 Read（值仍為 -1）時記錄，
+        // 啟動 grace 計算 — 只在第一次 Read（值仍為 -1）時記錄，
         // 讓 verify 邏輯能扣除 driver prerun/prefill 無法控制的啟動延遲。
         long elapsedMs = nowTicks - _trackingStartMs;
         if (Volatile.Read(ref _firstReadSinceResetMs) < 0 && _trackingStartMs > 0)
@@ -247,7 +247,7 @@ internal class SampleBufferWaveStream : WaveStream
         {
             Interlocked.Increment(ref _stableConsecutiveReads);
 
-            // round 22: 間隔鎖定 — 只有「連續 Read 之間的時間間隔都相近」才算穩定。
+            // 間隔鎖定 — 只有「連續 Read 之間的時間間隔都相近」才算穩定。
             // 透過 ring buffer 採樣「連續 N 個 interval 的 range ≤ tolerance」才視為真正回到穩態。
             // 判定方式：ring buffer 滿時檢查 (max - min) ≤ max(2ms, min*0.3)；一旦 lock 則保持。
             if (prevTicks > 0)
@@ -267,9 +267,9 @@ internal class SampleBufferWaveStream : WaveStream
                     {
                         long minIv = long.MaxValue, maxIv = long.MinValue;
                         // Slot order does not matter here, only the minimum and maximum.
-                        for (int count2 = 0; count2 < IntervalLockWindow; count2++)
+                        for (int i = 0; i < IntervalLockWindow; i++)
                         {
-                            long v = _intervalHistory[count2];
+                            long v = _intervalHistory[i];
                             if (v < minIv) minIv = v;
                             if (v > maxIv) maxIv = v;
                         }
@@ -287,7 +287,7 @@ internal class SampleBufferWaveStream : WaveStream
                 }
             }
         }
-        // P1a: _muted 為 volatile，靜音時直接輸出靜音，不進入鎖。
+        // _muted 為 volatile，靜音時直接輸出靜音，不進入鎖。
         // 鎖範圍只包住狀態讀寫與樣本拷貝，不持鎖呼叫 _realtimeEffect.Process() 以避免死鎖。
         if (_muted)
         {
@@ -302,7 +302,7 @@ internal class SampleBufferWaveStream : WaveStream
             framesRead = ReadFramesLocked(buffer, offset, count);
         }
 
-        // P1b: 在 stateLock 外呼叫效果器處理，避免 worker 執行緒的設定寫入與音訊執行緒的
+        // 在 stateLock 外呼叫效果器處理，避免 worker 執行緒的設定寫入與音訊執行緒的
         // Process() 互呼造成死鎖（鎖順序反轉）。
         var effect = _realtimeEffect;
         if (effect != null && !effect.Bypass && framesRead > 0)
@@ -310,9 +310,9 @@ internal class SampleBufferWaveStream : WaveStream
             // The effect edits the output in place, viewing only the bytes just written as floats
             // across all output channels.
             int samplesRead = framesRead * _outputChannels;
-            var sengmentSpan = MemoryMarshal.Cast<byte, float>(
+            var segmentSpan = MemoryMarshal.Cast<byte, float>(
                 buffer.AsSpan(offset, samplesRead * sizeof(float)));
-            effect.Process(sengmentSpan, _outputChannels);
+            effect.Process(segmentSpan, _outputChannels);
         }
 
         // Less than count near the end of a non-looping range, and 0 once ended.
@@ -322,7 +322,7 @@ internal class SampleBufferWaveStream : WaveStream
     /// <summary>在 stateLock 內完成所有狀態讀寫與樣本插值，返回實際讀到的 frame 數。</summary>
     private int ReadFramesLocked(byte[] buffer, int offset, int count)
     {
-        // item4: 快照 _samples，並以目前陣列長度限制 _endSample。
+        // 快照 _samples，並以目前陣列長度限制 _endSample。
         float[] snap = _samples;
         long snapTotalFrames = snap.Length / _channels;
         // Clamping to the snapshot keeps a shorter array from UpdateSamples from being read past
