@@ -1333,9 +1333,9 @@ public class MainViewModel : INotifyPropertyChanged, IDisposable
 
         var start = Selection.NormalizedStart;
         var end = Selection.NormalizedEnd;
-        // At least 2048 frames must be selected; shorter ranges throw with the localized message.
-        if (end - start < 2048)
-            throw new InvalidOperationException(string.Format(LocalizationService.GetString("NoiseReduction_TooShort"), 2048));
+        // At least one FFT frame must be selected; shorter ranges throw with the localized message.
+        if (end - start < NoiseReductionService.FftSize)
+            throw new InvalidOperationException(string.Format(LocalizationService.GetString("NoiseReduction_TooShort"), NoiseReductionService.FftSize));
 
         _noiseProfile = NoiseReductionService.CaptureProfile(
             Document.Samples, Document.Channels, Document.SampleRate, start, end);
