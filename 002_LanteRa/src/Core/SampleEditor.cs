@@ -62,7 +62,7 @@ public static class SampleEditor
     {
         var gain = MathF.Pow(10f, dB / 20f);
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         for (var i = start; i < end; i++)
             samples[i] = Math.Clamp(samples[i] * gain, -1f, 1f);
     }
@@ -75,7 +75,7 @@ public static class SampleEditor
     public static void InvertPolarity(float[] samples, int channels, long startSample, long endSample, int targetChannel)
     {
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
 
         // Figure out the channel base offset inside the interleaved array.
         // Interleaved index i belongs to channel (i % channels).
@@ -103,7 +103,7 @@ public static class SampleEditor
         for (var c = 0; c < channels; c++) gains[c] = MathF.Pow(10f, dbPerChannel[c] / 20f);
 
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         var ch = (int)(start % channels);
         for (var i = start; i < end; i++)
         {
@@ -167,7 +167,7 @@ public static class SampleEditor
     public static float GetPeakDb(float[] samples, int channels, long startSample, long endSample)
     {
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         float peak = 0;
         for (var i = start; i < end; ++i) { var v = MathF.Abs(samples[i]); if (v > peak) peak = v; }
         // Silence gives -infinity. A peak of 0.5 gives about -6.02 dB.
@@ -181,7 +181,7 @@ public static class SampleEditor
     public static float[] GetPeakDbPerChannel(float[] samples, int channels, long startSample, long endSample)
     {
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         var peaks = new float[channels];
         var ch = (int)(start % channels);
         for (var i = start; i < end; ++i)
@@ -203,7 +203,7 @@ public static class SampleEditor
     public static float[] GetRmsDbPerChannel(float[] samples, int channels, long startSample, long endSample)
     {
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         var sumSq = new double[channels];
         var counts = new long[channels];
         var ch = (int)(start % channels);
@@ -234,7 +234,7 @@ public static class SampleEditor
     public static void Normalize(float[] samples, int channels, long startSample, long endSample, float targetDb = 0f)
     {
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
 
         float peak = 0;
         for (var i = start; i < end; ++i) { var v = MathF.Abs(samples[i]); if (v > peak) peak = v; }
@@ -257,7 +257,7 @@ public static class SampleEditor
         var gain = (float)Math.Pow(10.0, gainDb / 20.0);
 
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         for (var i = start; i < end; ++i)
             samples[i] = Math.Clamp(samples[i] * gain, -1f, 1f);
     }
@@ -271,7 +271,7 @@ public static class SampleEditor
         // The result is copied from its index 0 into the selection start, at most the selection
         // length. Any part of the selection beyond normalized.Length keeps its old values.
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         var count = (int)(end - start);
         Array.Copy(normalized, 0, samples, start, Math.Min(normalized.Length, count));
     }
@@ -328,7 +328,7 @@ public static class SampleEditor
     public static void Silence(float[] samples, int channels, long startSample, long endSample)
     {
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         for (var i = start; i < end; ++i) samples[i] = 0f;
     }
 
@@ -355,7 +355,7 @@ public static class SampleEditor
     {
         if (channels < 2) return;
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         // Only channels 0 and 1 are exchanged. Any further channels are untouched.
         for (var i = start; i < end; i += channels)
         {
@@ -372,7 +372,7 @@ public static class SampleEditor
     {
         if (channels != 2) return;
         var start = Math.Max(0, startSample * channels);
-        var end = Math.Min((long)samples.Length, endSample * channels);
+        var end = Math.Min(samples.Length, endSample * channels);
         // Guard against an empty selection range.
         if (end <= start) return;
         panL = Math.Clamp(panL, -1f, 1f);

@@ -588,7 +588,7 @@ namespace LanteRa.Core
 
                 fs.Position = junkHeaderOff + FourCcLength;
                 // The new payload is written into the JUNK size field, four bytes past its id.
-                fs.Write(BitConverter.GetBytes((uint)((long)junkPayload + gap)), 0, FourCcLength);
+                fs.Write(BitConverter.GetBytes((uint)(junkPayload + gap)), 0, FourCcLength);
             } catch { /* optimization only */ }
         }
 

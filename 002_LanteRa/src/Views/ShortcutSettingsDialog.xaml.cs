@@ -262,7 +262,7 @@ public partial class ShortcutSettingsDialog : Window
             return null;
         }
 
-        foreach ((string propName, string loc) in ShortcutEntries)
+        foreach ((string propName, _) in ShortcutEntries)
         {
             if (propName == excludePropName)
             {
@@ -342,11 +342,11 @@ public partial class ShortcutSettingsDialog : Window
     private void OnReset(object sender, RoutedEventArgs e)
     {
         ShortcutSettings defaults = new();
-        foreach ((string propName, string loc) in ShortcutEntries)
+        foreach ((string propName, _) in ShortcutEntries)
         {
             // Reads the property through reflection, so the names in ShortcutEntries must match
             // ShortcutSettings properties exactly or the value becomes an empty string.
-            string defaultVal = new ShortcutSettings().GetType().GetProperty(propName)?.GetValue(defaults)?.ToString() ?? "";
+            string defaultVal = typeof(ShortcutSettings).GetProperty(propName)?.GetValue(defaults)?.ToString() ?? "";
             SetShortcutValue(propName, defaultVal);
             if (_textBoxes.TryGetValue(propName, out TextBox? tb))
             {
