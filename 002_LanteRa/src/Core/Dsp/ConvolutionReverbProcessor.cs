@@ -70,7 +70,7 @@ public sealed class ConvolutionReverbProcessor : IRealtimeEffect, IDisposable
     private const float PreDelaySlewPerSample = 0.1f; // max delay sample change per audio thread sample (at 48kHz, 100ms sweep ~ 0.2s)
 
     // IR swap fade position (0 = fully old IR, 1 = fully new IR)
-    private ConvolutionReverbProcessor.IrSwapState _irSwapState = ConvolutionReverbProcessor.IrSwapState.Idle;
+    private IrSwapState _irSwapState = IrSwapState.Idle;
     private float _irSwapFade = 1f;
     private readonly float _irSwapFadeStep;
     private readonly object _stateLock = new();
@@ -330,12 +330,10 @@ public sealed class ConvolutionReverbProcessor : IRealtimeEffect, IDisposable
         ApplyDecayEnvelopeInPlace(irL, _decay);
         if (stereo) ApplyDecayEnvelopeInPlace(irR, _decay);
 
-        var sw = System.Diagnostics.Stopwatch.StartNew();
         var (irFreqL, irFreqR, numPartitions, blockSize, fftSize) = BuildIrPartitions(irL, irR, stereo);
         var inputFreqHistory = new double[numPartitions][];
         for (int p = 0; p < numPartitions; p++)
             inputFreqHistory[p] = new double[fftSize * 2];
-        sw.Stop();
 
         lock (_stateLock)
         {
