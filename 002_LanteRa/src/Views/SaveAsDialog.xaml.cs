@@ -35,7 +35,7 @@ namespace LanteRa.Views
         /// Maps a target path to every file the save will produce. When it is null, only the path
         /// itself is checked.
         /// </summary>
-        private readonly System.Func<string, IReadOnlyList<string>> _filesWritten;
+        private readonly System.Func<string, IReadOnlyList<string>>? _filesWritten;
 
         /// <summary>
         /// ユーザーが選択した保存先フルパスを取得する
@@ -55,11 +55,12 @@ namespace LanteRa.Views
         private string _baseName = "";
         private string _baseDir = "";
 
-        public SaveAsDialog(string defaultPath, int currentBitDepth, AudioFormat currentFormat, Func<string, IReadOnlyList<string>> filesWritten = null, string titleKey = "SaveAs_Title")
+        public SaveAsDialog(string defaultPath, int currentBitDepth, AudioFormat currentFormat, Func<string, IReadOnlyList<string>>? filesWritten = null, string titleKey = "SaveAs_Title")
         {
             InitializeComponent();
             // タイトルを初期化（言語切り替え対応）
-            SetResourceReference(TitleProperty, titleKey);            _filesWritten = filesWritten;
+            SetResourceReference(TitleProperty, titleKey);
+            _filesWritten = filesWritten;
             _sourceBitDepth = currentBitDepth;
 
             _baseDir = Path.GetDirectoryName(defaultPath) ?? "";
