@@ -124,20 +124,20 @@ namespace LanteRa.Controls
 
             // Symmetric dB ticks above and below center (0dB skipped at
             // extremes when region-to-region boundaries already mark it)
-            foreach (float dbInt in DbLevels)
+            foreach (float db in DbLevels)
             {
                 // Amplitude dB to linear: -6 dB gives ≈0.501, -12 dB ≈0.251.
-                double linAboveCenter = Math.Pow(10.0, dbInt / 20.0);
+                double linAboveCenter = Math.Pow(10.0, db / 20.0);
                 double yTop    = centerY - linAboveCenter * halfH;
                 double yBottom = centerY + linAboveCenter * halfH;
                 // The 0.# format turns -2.5 into "-2.5dB" and -6 into "-6dB".
-                string label  = dbInt == 0 ? "0dB" : $"{dbInt:0.#}dB";
+                string label  = db == 0 ? "0dB" : $"{db:0.#}dB";
                 // 0 dB labels sit inside the region edge rather than straddling it.
-                var topAlign    = dbInt == 0 ? LabelAlign.Top : LabelAlign.Center;
-                var bottomAlign = dbInt == 0 ? LabelAlign.Bottom : LabelAlign.Center;
+                var topAlign    = db == 0 ? LabelAlign.Top : LabelAlign.Center;
+                var bottomAlign = db == 0 ? LabelAlign.Bottom : LabelAlign.Center;
 
                 if (yTop >= regionTop && yTop <= regionBottom
-                    && !(dbInt == 0f && skipTop0dB))
+                    && !(db == 0f && skipTop0dB))
                 {
                     dc.DrawLine(TickPen, new Point(w - 5, yTop), new Point(w, yTop));
                     DrawLabel(dc, label, w - 7, yTop, dpiScale, topAlign);
@@ -146,7 +146,7 @@ namespace LanteRa.Controls
                 // line.
                 if (yBottom > centerY
                     && yBottom >= regionTop && yBottom <= regionBottom
-                    && !(dbInt == 0f && skipBottom0dB))
+                    && !(db == 0f && skipBottom0dB))
                 {
                     dc.DrawLine(TickPen, new Point(w - 5, yBottom), new Point(w, yBottom));
                     DrawLabel(dc, label, w - 7, yBottom, dpiScale, bottomAlign);

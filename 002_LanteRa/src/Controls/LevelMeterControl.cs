@@ -154,7 +154,7 @@ public class LevelMeterControl : FrameworkElement
         else
         {
             int gap = 1;
-            int barW = (imgW - gap * 2) / 1;
+            int barW = imgW - gap * 2;
 
             DrawBar(pixels, imgW, imgH, gap, barW, _displayL, _peakHoldL);
         }
