@@ -153,11 +153,11 @@ public static class ConvolutionReverbService
                 }
 
                 // Retention: after convolving pre-padded buffer, we completely drop the pre-padded |prependCount| frames.
-                long actualTailInThisChunk = myOwnedSize + (isLastChunk ? tailSamples : 0L);
+                long chunkOutputFrames = myOwnedSize + (isLastChunk ? tailSamples : 0L);
 
-                chunkOutputs[c] = new float[actualTailInThisChunk * channels];
-                // Crop the convolved processSize, picking exactly from prependCount to (prependCount + actualTailInThisChunk)
-                Array.Copy(chunkBuffer, prependCount * channels, chunkOutputs[c], 0, actualTailInThisChunk * channels);
+                chunkOutputs[c] = new float[chunkOutputFrames * channels];
+                // Crop the convolved processSize, picking exactly from prependCount to (prependCount + chunkOutputFrames)
+                Array.Copy(chunkBuffer, prependCount * channels, chunkOutputs[c], 0, chunkOutputFrames * channels);
             });
         }
         catch (AggregateException ag) when (ag.InnerException is OperationCanceledException)
