@@ -285,23 +285,23 @@ public static class LoudnessMeter
         }
 
         // Step 1: Absolute Gating at -70 LUFS
-        var validBlocks1 = new List<int>();
+        var absoluteGatedBlocks = new List<int>();
         for (int b = 0; b < blockLoudness.Length; b++)
         {
             if (blockLoudness[b] > -70.0)
             {
-                validBlocks1.Add(b);
+                absoluteGatedBlocks.Add(b);
             }
         }
 
-        if (validBlocks1.Count == 0)
+        if (absoluteGatedBlocks.Count == 0)
         {
             return double.NegativeInfinity;
         }
 
         // Calculate ungated mean energy over blocks surviving Absolute Gating
         double[] sumEnergiesAbsolute = new double[numCh];
-        foreach (var b in validBlocks1)
+        foreach (var b in absoluteGatedBlocks)
         {
             for (int ch = 0; ch < numCh; ch++)
             {
@@ -312,7 +312,7 @@ public static class LoudnessMeter
         double weightedSumAbsolute = 0d;
         for (int ch = 0; ch < numCh; ch++)
         {
-            weightedSumAbsolute += weights[ch] * sumEnergiesAbsolute[ch] / validBlocks1.Count;
+            weightedSumAbsolute += weights[ch] * sumEnergiesAbsolute[ch] / absoluteGatedBlocks.Count;
         }
 
         // The relative threshold comes from the mean energy of the blocks that pass the absolute
@@ -322,23 +322,23 @@ public static class LoudnessMeter
             : double.NegativeInfinity) - 10.0;
 
         // Step 2: Relative Gating at relativeThreshold (-10 LU below ungated absolute mean)
-        var validBlocks2 = new List<int>();
-        foreach (var b in validBlocks1)
+        var relativeGatedBlocks = new List<int>();
+        foreach (var b in absoluteGatedBlocks)
         {
             if (blockLoudness[b] > relativeThreshold)
             {
-                validBlocks2.Add(b);
+                relativeGatedBlocks.Add(b);
             }
         }
 
-        if (validBlocks2.Count == 0)
+        if (relativeGatedBlocks.Count == 0)
         {
             return double.NegativeInfinity;
         }
 
         // Integrated loudness is mean energy across blocks surviving BOTH absolute and relative gating
         double[] sumEnergiesRelative = new double[numCh];
-        foreach (var b in validBlocks2)
+        foreach (var b in relativeGatedBlocks)
         {
             for (int ch = 0; ch < numCh; ch++)
             {
@@ -349,7 +349,7 @@ public static class LoudnessMeter
         double weightedSumRelative = 0d;
         for (int ch = 0; ch < numCh; ch++)
         {
-            weightedSumRelative += weights[ch] * sumEnergiesRelative[ch] / validBlocks2.Count;
+            weightedSumRelative += weights[ch] * sumEnergiesRelative[ch] / relativeGatedBlocks.Count;
         }
 
         if (weightedSumRelative <= 0)
@@ -410,31 +410,31 @@ public static class LoudnessMeter
         }
 
         // Apply Absolute Gating at -70 LUFS
-        var validBlocks1 = stBlocks.Where(l => l > -70.0).ToList();
+        var absoluteGatedBlocks = stBlocks.Where(l => l > -70.0).ToList();
 
-        if (validBlocks1.Count < 2)
+        if (absoluteGatedBlocks.Count < 2)
         {
             return 0.0;
         }
 
         // Relative gating: compute energy average of valid blocks
-        double meanEnergy = validBlocks1.Average(l => Math.Pow(10.0, (l + 0.691) / 10.0));
+        double meanEnergy = absoluteGatedBlocks.Average(l => Math.Pow(10.0, (l + 0.691) / 10.0));
         
         // Delayed relative gate is usually defined as Mean Energy - 20 LU for LRA
         double gammaR = -0.691 + 10.0 * Math.Log10(meanEnergy) - 20.0;
 
-        var validBlocks2 = validBlocks1.Where(l => l > gammaR).OrderBy(l => l).ToList();
+        var relativeGatedBlocks = absoluteGatedBlocks.Where(l => l > gammaR).OrderBy(l => l).ToList();
 
-        if (validBlocks2.Count < 2)
+        if (relativeGatedBlocks.Count < 2)
         {
             return 0.0;
         }
 
         // EBU Tech 3342 nearest-rank interpolation
-        int i10 = Math.Max(0, (int)Math.Ceiling(validBlocks2.Count * 0.10) - 1);
-        int i95 = Math.Min(validBlocks2.Count - 1, (int)Math.Ceiling(validBlocks2.Count * 0.95) - 1);
+        int i10 = Math.Max(0, (int)Math.Ceiling(relativeGatedBlocks.Count * 0.10) - 1);
+        int i95 = Math.Min(relativeGatedBlocks.Count - 1, (int)Math.Ceiling(relativeGatedBlocks.Count * 0.95) - 1);
 
-        return validBlocks2[i95] - validBlocks2[i10];
+        return relativeGatedBlocks[i95] - relativeGatedBlocks[i10];
     }
 
     // Calculates true peak for a single channel using a 4x polyphase FIR filter (48 taps).
