@@ -215,12 +215,12 @@ public static class NoiseReductionService
                     lambda = 1e-20f;
                 }
 
-                float xi = magSquared / lambda;
-                float gamma;
+                float gamma = magSquared / lambda;
+                float xi;
                 if (isFirstFrame)
                 {
-                    // Decision-directed estimate bootstrap: γ = max(ξ - 1, 0.001)
-                    gamma = MathF.Max(xi - 1f, 0.001f);
+                    // Decision-directed estimate bootstrap: ξ = max(γ - 1, 0.001)
+                    xi = MathF.Max(gamma - 1f, 0.001f);
                 }
                 else
                 {
@@ -229,14 +229,14 @@ public static class NoiseReductionService
                     // The previous frame's cleaned power is the gain squared times the raw power.
                     // It drives the smoothed estimate.
                     float prevPower = gainPrevK * gainPrevK * powerPrevK;
-                    gamma = 0.98f * (prevPower / lambda) + (1f - 0.98f) * MathF.Max(xi - 1f, 0f);
-                    if (gamma < 0.001f)
+                    xi = 0.98f * (prevPower / lambda) + (1f - 0.98f) * MathF.Max(gamma - 1f, 0f);
+                    if (xi < 0.001f)
                     {
-                        gamma = 0.001f;
+                        xi = 0.001f;
                     }
                 }
 
-                float gain = MmseStsaGain(gamma, xi);
+                float gain = MmseStsaGain(xi, gamma);
 
                 // Clamp gain to [floor, 1]
                 if (gain < floor)
