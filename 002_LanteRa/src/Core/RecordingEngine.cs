@@ -328,16 +328,13 @@ public class RecordingEngine : IDisposable
     {
         try
         {
-            // PKEY_AudioEngine_DeviceFormat = {f19f064d-082c-4e27-bc73-6882a1bb8e4c}, 0
-            var key = new PropertyKey(new Guid("f19f064d-082c-4e27-bc73-6882a1bb8e4c"), 0);
-            var prop = device.Properties[key];
+            var prop = device.Properties[PropertyKeys.PKEY_AudioEngine_DeviceFormat];
             var raw = prop.Value as byte[];
             // At least 16 bytes are needed to read the 2-byte wBitsPerSample at offset 14.
             if (raw is { Length: >= 16 })
             {
                 // WAVEFORMATEX: wBitsPerSample at offset 14
-                var bits = BitConverter.ToInt16(raw, 14);
-                return bits;
+                return BitConverter.ToInt16(raw, 14);
             }
         }
         catch { }
