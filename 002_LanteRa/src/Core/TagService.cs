@@ -510,7 +510,7 @@ namespace LanteRa.Core
                 if ((fs.Position & 1) != 0) fs.WriteByte(0);
 
                 fs.Write(Encoding.ASCII.GetBytes(RiffChunkIds.List), 0, FourCcLength);
-                fs.Write(BitConverter.GetBytes((uint)body.Length), 0, 4);
+                fs.Write(BitConverter.GetBytes((uint)body.Length), 0, sizeof(uint));
 
                 body.Position = 0;
                 body.CopyTo(fs);
@@ -528,7 +528,7 @@ namespace LanteRa.Core
             var data  = Encoding.UTF8.GetBytes(value);
             int total = data.Length + 1; // +1 null terminator
             s.Write(Encoding.ASCII.GetBytes(fourcc), 0, FourCcLength);
-            s.Write(BitConverter.GetBytes((uint)total), 0, 4);
+            s.Write(BitConverter.GetBytes((uint)total), 0, sizeof(uint));
             s.Write(data, 0, data.Length);
             s.WriteByte(0);
             if ((total & 1) != 0) s.WriteByte(0); // pad to even boundary
@@ -588,7 +588,7 @@ namespace LanteRa.Core
 
                 fs.Position = junkHeaderOff + FourCcLength;
                 // The new payload is written into the JUNK size field, four bytes past its id.
-                fs.Write(BitConverter.GetBytes((uint)(junkPayload + gap)), 0, FourCcLength);
+                fs.Write(BitConverter.GetBytes((uint)(junkPayload + gap)), 0, sizeof(uint));
             } catch { /* optimization only */ }
         }
 
