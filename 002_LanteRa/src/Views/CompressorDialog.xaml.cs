@@ -388,7 +388,7 @@ public partial class CompressorDialog : Window
         // Built-in names are compared against their displayed, localised content, so the user
         // cannot save over a built-in name in the current language. The comparison ignores case.
         var isBuiltIn = !string.IsNullOrEmpty(name) && MatchesBuiltInName(name);
-        BtnPresetSave.IsEnabled = !string.IsNullOrEmpty(name) && (isBuiltIn == false);
+        BtnPresetSave.IsEnabled = !string.IsNullOrEmpty(name) && !isBuiltIn;
         // Delete is enabled only when the typed name matches a user preset, ignoring case, the
         // same way Save and Delete find presets.
         BtnPresetDelete.IsEnabled = !string.IsNullOrEmpty(name) && _userPresets.Any(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
